@@ -36,7 +36,7 @@ namespace Yerel3D
         }
 
         private static string VaultFilePath => Path.Combine(VaultDirectory, "alfa_vault.dat");
-        private static string AccountFilePath => Path.Combine(VaultDirectory, "user_account.txt");
+        private static string AccountFilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia", "user_account.txt");
 
         public static long GetCurrentUnixTime()
         {

@@ -439,6 +439,7 @@ namespace Yerel3D
 
                         if (res.IsValid)
                         {
+                            _currentPlan = res.Plan;
                             if (res.IsTrial)
                             {
                                 TxtLicenseBadge.Text = string.Format("⚡ Deneme Sürümü ({0} Gün Kaldı)", res.DaysLeft);
