@@ -211,12 +211,18 @@ namespace Corel.Interop.VGCore
         /// <summary>A copy with a new StaticID, moved by the offset and placed on the same layer.</summary>
         public Shape Duplicate(double offsetX = 0, double offsetY = 0)
         {
-            var copy = new Shape(Type) { LeftX = LeftX + offsetX, BottomY = BottomY + offsetY, SizeWidth = SizeWidth, SizeHeight = SizeHeight, RotationAngle = RotationAngle, Curve = Curve, Bitmap = Bitmap };
+            var copy = Copy(offsetX, offsetY);
+            return Layer != null ? Layer.Place(copy) : copy;
+        }
+
+        private Shape Copy(double offsetX, double offsetY)
+        {
+            var copy = new Shape(Type) { LeftX = LeftX + offsetX, BottomY = BottomY + offsetY, SizeWidth = SizeWidth, SizeHeight = SizeHeight, RotationAngle = RotationAngle, Curve = Curve, Bitmap = Bitmap, Layer = Layer };
             copy.Fill.Type = Fill.Type;
             copy.Fill.UniformColor = Fill.UniformColor;
             copy.Outline.Color = Outline.Color;
-            foreach (var child in Shapes) copy.Shapes.Add(child.Duplicate(offsetX, offsetY));
-            return Layer != null ? Layer.Place(copy) : copy;
+            foreach (var child in Shapes) copy.Shapes.Add(child.Copy(offsetX, offsetY));
+            return copy;
         }
 
         public void ConvertToCurves() { }
