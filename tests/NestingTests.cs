@@ -127,6 +127,21 @@ namespace Yerel3D.Tests
         }
 
         [Fact]
+        public void RasterPartsStayOnASheetWhoseWidthIsNotWholeCellsAndInsideAnLContainer()
+        {
+            // 1220 mm over 3.18 mm cells leaves a part cell past the sheet's right edge.
+            var pieces = Pieces(Nesting(Enumerable.Range(0, 3).Select(_ => Part(101.5, 101.5, 0, 0, 101.5, 0, 101.5, 30, 30, 30, 30, 101.5, 0, 101.5)), Make("NestOptions")));
+            Assert.All(pieces, p => Assert.True(D(p, "Xmm") + D(p, "Wmm") <= 1220 + 1e-6));
+
+            // With no gap the snap must not slide parts from the L's upright arm out of its outline.
+            var container = Part(400, 400, 0, 0, 400, 0, 400, 100, 100, 100, 100, 400, 0, 400);
+            var sheets = Nesting(new[] { container }.Concat(Enumerable.Range(0, 7).Select(_ => Part(80, 80))), Make("NestOptions"));
+            var outline = (List<List<Point>>)Get(container, "Subpaths");
+            Assert.Same(container, Get(sheets[0], "ContainerShape"));
+            Assert.All(Pieces(sheets), p => Assert.True(Inside(D(p, "Xmm") + 2, D(p, "Ymm") + 2, outline) && Inside(D(p, "Xmm") + 78, D(p, "Ymm") + 78, outline)));
+        }
+
+        [Fact]
         public void MinimumGapIsKept()
         {
             var pieces = Pieces(Nesting(new[] { Part(100, 100), Part(100, 100) }, Make("NestOptions", "SheetW", 300.0, "SheetH", 150.0, "MinGap", 10.0)));

@@ -45,6 +45,12 @@ namespace Yerel3D
         private static readonly ConditionalWeakTable<object, string> _origTextMap = new ConditionalWeakTable<object, string>();
 
         /// <summary>
+        /// The same for window titles and headers, kept apart so an element's content does not
+        /// find its title or header.
+        /// </summary>
+        private static readonly ConditionalWeakTable<object, string> _origHeaderMap = new ConditionalWeakTable<object, string>();
+
+        /// <summary>
         /// Maps Turkish source text to five translations, ordered as Supported without "tr".
         /// Lookups are ordinal, so a key must match exactly, including punctuation, case and emoji.
         /// </summary>
@@ -306,26 +312,28 @@ namespace Yerel3D
         }
 
         /// <summary>
-        /// Once text is recorded for elem, that text is always returned and currentVal is ignored.
+        /// Once text is recorded for elem in map (the content table when none is given), that
+        /// text is always returned and currentVal is ignored.
         /// So after a switch from English to German the lookup still uses the Turkish key, not
         /// "Apply". Empty text is never recorded, which lets an element that is blank on the first
         /// pass record its text on a later one.
         /// </summary>
-        private static string GetOriginalAndStore(object elem, string currentVal)
+        private static string GetOriginalAndStore(object elem, string currentVal, ConditionalWeakTable<object, string> map = null)
         {
+            map = map ?? _origTextMap;
             // A null element cannot be a table key, so its text is passed through unrecorded.
             if (elem == null)
             {
                 return currentVal;
             }
             string original;
-            if (_origTextMap.TryGetValue(elem, out original))
+            if (map.TryGetValue(elem, out original))
             {
                 return original;
             }
             if (!string.IsNullOrEmpty(currentVal))
             {
-                _origTextMap.Add(elem, currentVal);
+                map.Add(elem, currentVal);
                 return currentVal;
             }
             return currentVal;
@@ -355,7 +363,7 @@ namespace Yerel3D
             // alone and not recorded.
             if (window != null && !string.IsNullOrEmpty(window.Title))
             {
-                string original = GetOriginalAndStore(window, window.Title);
+                string original = GetOriginalAndStore(window, window.Title, _origHeaderMap);
                 window.Title = TranslateText(original);
             }
 
@@ -367,7 +375,7 @@ namespace Yerel3D
                 string header = (string)headered.Header;
                 if (!string.IsNullOrEmpty(header))
                 {
-                    string original = GetOriginalAndStore(headered, header);
+                    string original = GetOriginalAndStore(headered, header, _origHeaderMap);
                     headered.Header = TranslateText(original);
                 }
             }

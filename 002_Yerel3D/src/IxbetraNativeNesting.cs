@@ -1075,11 +1075,18 @@ namespace Yerel3D
             // its whole box between them.
             double minXWall = edgePadMm, maxXWall = sheet.WidthMm - edgePadMm;
             double minYWall = edgePadMm, maxYWall = sheet.HeightMm - edgePadMm;
+            // A non-rectangular container's outline plus a frame around it encloses, by even-odd,
+            // just the area outside the container, and a piece must not overlap that area.
+            var cont = sheet.IsContainer ? sheet.ContainerShape : null;
+            List<List<Point>> outside = null;
+            if (cont != null && !IsSimpleRect(cont.Subpaths, cont.WidthMm, cont.HeightMm))
+                outside = new List<List<Point>>(cont.Subpaths) { new List<Point> { new Point(-1, -1), new Point(cont.WidthMm + 1, -1), new Point(cont.WidthMm + 1, cont.HeightMm + 1), new Point(-1, cont.HeightMm + 1) } };
             // isValid sees the other pieces at their positions as already updated in this pass, so
             // each move builds on the earlier ones.
             Func<int, double, double, bool> isValid = (idx, nx, ny) => {
                 var pc = pcs[idx];
                 if (nx < minXWall - 1e-4 || ny < minYWall - 1e-4 || nx + pc.Wmm > maxXWall + 1e-4 || ny + pc.Hmm > maxYWall + 1e-4) return false;
+                if (outside != null && ShapesOverlapExact(pc.RotSubpaths, nx, ny, pc.Wmm, pc.Hmm, isRect[idx], outside, 0, 0, cont.WidthMm + 1, cont.HeightMm + 1, false)) return false;
                 for (int j = 0; j < n; j++) {
                     if (j == idx) continue;
                     var o = pcs[j];
@@ -1606,9 +1613,11 @@ namespace Yerel3D
                             {
                                 int dw = m.Width, dh = m.Height;
                                 // Valid lower-left cells keep the whole mask inside the padded
-                                // grid. A variant too big for the sheet is skipped, and if every
-                                // variant is skipped the part moves to the next sheet.
-                                int xMin = padCells, xMax = gridW - padCells - dw, yMin = padCells, yMax = gridH - padCells - dh;
+                                // grid and the part's real size inside the padded sheet, since the
+                                // grid's last cell can reach past the sheet edge. A variant too big
+                                // for the sheet is skipped, and if every variant is skipped the
+                                // part moves to the next sheet.
+                                int xMin = padCells, xMax = Math.Min(gridW - padCells - dw, (int)Math.Floor((curW - m.RotW) / res) - padCells), yMin = padCells, yMax = Math.Min(gridH - padCells - dh, (int)Math.Floor((curH - m.RotH) / res) - padCells);
                                 if (xMax < xMin || yMax < yMin) continue;
 
                                 // Search steps are coarse for large masks: a 42-cell-wide mask
@@ -1620,22 +1629,23 @@ namespace Yerel3D
 
                                 if (verticalFit)
                                 {
-                                    // Vertical fit scans column by column from the left and scores
-                                    // the right edge; columns whose right edge could not beat the
-                                    // best score so far are not scanned.
-                                    int xTarget = Math.Min(xMax, bScore - dw);
+                                    // Vertical fit scans column by column from the origin side and
+                                    // scores the far edge; columns whose far edge could not beat
+                                    // the best score so far are not scanned.
+                                    int xTarget = preferRight ? xMax + xMin - Math.Max(xMin, gridW - bScore) : Math.Min(xMax, bScore - dw);
                                     for (int x = xMin; x <= xTarget; x += xStep)
                                     {
+                                        int cx = preferRight ? xMax + xMin - x : x;
                                         for (int y = yMin; y <= yMax; y += yStep)
                                         {
-                                            if (!CollidesBitGrid(gridArr, gridWords, m, x, y)) { fx = x; fy = y; found = true; break; }
+                                            if (!CollidesBitGrid(gridArr, gridWords, m, cx, y)) { fx = cx; fy = y; found = true; break; }
                                         }
                                         if (found) break;
                                     }
-                                    // The found position is slid left, then down, one cell at a
-                                    // time while the mask stays free; the right edge is the score,
-                                    // and it replaces the best only when smaller.
-                                    if (found) { while (fx > xMin && !CollidesBitGrid(gridArr, gridWords, m, fx - 1, fy)) fx--; while (fy > yMin && !CollidesBitGrid(gridArr, gridWords, m, fx, fy - 1)) fy--; int score = fx + dw; if (score < bScore) { bScore = score; bx = fx; by = fy; bm = m; } }
+                                    // The found position is slid toward the origin side, then
+                                    // down, one cell at a time while the mask stays free; the far
+                                    // edge is the score, and it replaces the best only when smaller.
+                                    if (found) { if (preferRight) { while (fx < xMax && !CollidesBitGrid(gridArr, gridWords, m, fx + 1, fy)) fx++; } else { while (fx > xMin && !CollidesBitGrid(gridArr, gridWords, m, fx - 1, fy)) fx--; } while (fy > yMin && !CollidesBitGrid(gridArr, gridWords, m, fx, fy - 1)) fy--; int score = preferRight ? gridW - fx : fx + dw; if (score < bScore) { bScore = score; bx = fx; by = fy; bm = m; } }
                                 }
                                 else
                                 {

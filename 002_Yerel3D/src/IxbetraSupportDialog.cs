@@ -528,10 +528,10 @@ namespace Yerel3D
             if (idxMsgs == -1) return list;
 
             string sub = json.Substring(idxMsgs);
-            // Matches, in document order, each brace-delimited span that has no inner braces and
-            // contains the sender_role key; for example
-            // {"sender_role":"admin","message":"Hi","created_at":"t"} becomes one item.
-            var matches = System.Text.RegularExpressions.Regex.Matches(sub, "\\{[^{}]*\"sender_role\"[^{}]*\\}");
+            // Matches, in document order, each brace-delimited span that has no inner braces
+            // outside its quoted strings and contains the sender_role key; for example
+            // {"sender_role":"admin","message":"Hi {x}","created_at":"t"} becomes one item.
+            var matches = System.Text.RegularExpressions.Regex.Matches(sub, "\\{(?=(?:[^{}\"]|\"(?:\\\\.|[^\"\\\\])*\")*?\"sender_role\")(?:[^{}\"]|\"(?:\\\\.|[^\"\\\\])*\")*\\}");
             foreach (System.Text.RegularExpressions.Match m in matches)
             {
                 string mObj = m.Value;

@@ -32,6 +32,54 @@ namespace Yerel3D
 
         [DllImport("user32.dll", EntryPoint = "SetForegroundWindow")]
         private static extern bool SetForegroundWindowNative(IntPtr hWnd);
+
+        [DllImport("wintrust.dll", CharSet = CharSet.Unicode)]
+        private static extern int WinVerifyTrust(IntPtr hwnd, [MarshalAs(UnmanagedType.LPStruct)] Guid pgActionID, ref WinTrustData pWVTData);
+
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        private struct WinTrustFileInfo
+        {
+            public uint cbStruct;
+            public string pcwszFilePath;
+            public IntPtr hFile, pgKnownSubject;
+        }
+
+        [StructLayout(LayoutKind.Sequential)]
+        private struct WinTrustData
+        {
+            public uint cbStruct;
+            public IntPtr pPolicyCallbackData, pSIPClientData;
+            public uint dwUIChoice, fdwRevocationChecks, dwUnionChoice;
+            public IntPtr pFile;
+            public uint dwStateAction;
+            public IntPtr hWVTStateData, pwszURLReference;
+            public uint dwProvFlags, dwUIContext;
+            public IntPtr pSignatureSettings;
+        }
+
+        /// <summary>
+        /// True when newFile carries a valid Authenticode signature from the publisher that signed
+        /// currentFile, the module it would replace; an unsigned or missing module never matches.
+        /// </summary>
+        private static bool IsSignedBySamePublisher(string newFile, string currentFile)
+        {
+            IntPtr pFile = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(WinTrustFileInfo)));
+            try
+            {
+                Marshal.StructureToPtr(new WinTrustFileInfo { cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustFileInfo)), pcwszFilePath = newFile }, pFile, false);
+                // No UI, a file choice, and the generic Authenticode policy.
+                var data = new WinTrustData { cbStruct = (uint)Marshal.SizeOf(typeof(WinTrustData)), dwUIChoice = 2, dwUnionChoice = 1, pFile = pFile };
+                if (WinVerifyTrust(IntPtr.Zero, new Guid("00AAC56B-CD44-11d0-8CC2-00C04FC295EE"), ref data) != 0) return false;
+                return System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(newFile).Subject ==
+                       System.Security.Cryptography.X509Certificates.X509Certificate.CreateFromSignedFile(currentFile).Subject;
+            }
+            catch { return false; }
+            finally
+            {
+                Marshal.DestroyStructure(pFile, typeof(WinTrustFileInfo));
+                Marshal.FreeHGlobal(pFile);
+            }
+        }
         private Corel.Interop.VGCore.Application _corelApp;
         private double _thickness = 15.0;
         private double _offset = 5.0;
@@ -997,7 +1045,7 @@ namespace Yerel3D
                         }
                         doc.EndCommandGroup();
                     }
-                    catch (Exception) { }
+                    catch (Exception) { try { doc.EndCommandGroup(); } catch { } }
                 }
                 finally
                 {
@@ -2285,7 +2333,7 @@ namespace Yerel3D
 
                                     wc.DownloadFile(downloadUrl, targetNew);
 
-                                    if (File.Exists(targetNew) && new FileInfo(targetNew).Length > 4096)
+                                    if (File.Exists(targetNew) && new FileInfo(targetNew).Length > 4096 && IsSignedBySamePublisher(targetNew, currentFile))
                                     {
                                         if (File.Exists(currentFile)) File.Delete(currentFile);
                                         File.Move(targetNew, currentFile);
