@@ -45,7 +45,7 @@ namespace Yerel3D
     public static class IxbetraNativeNesting
     {
         // ==============================================================
-        //  BÖLÜM 1 — CorelDRAW'DAN VİEKTÖR GEOMETRİ ÇEKME
+        //  BÖLÜM 1 — CorelDRAW'DAN VEKTÖR GEOMETRİ ÇEKME
         // ==============================================================
 
         private static void ExtractCurvePolysMm(Corel.Interop.VGCore.Curve curve, double leftRef, double bottomRef, List<List<System.Windows.Point>> output)
@@ -79,7 +79,7 @@ namespace Yerel3D
                                 // GetPointPositionAt returns positions in document coordinates, so
                                 // the same reference offset is subtracted as for the nodes; the
                                 // caller has already switched the unit to millimetres.
-                                seg.GetPointPositionAt(out x, out y, (double)i * 0.1, cdrSegmentOffsetType.cdrParamSegmentOffset);
+                                seg.GetPointPositionAt(out x, out y, i * 0.1, cdrSegmentOffsetType.cdrParamSegmentOffset);
                                 pts.Add(new System.Windows.Point(x - leftRef, y - bottomRef));
                             }
                         }
@@ -1106,22 +1106,22 @@ namespace Yerel3D
                     double targetY = preferTop ? (maxYWall - pc.Hmm) : minYWall;
                     double dy = Math.Abs(curY - targetY);
                     if (dy < 1e-4) continue;
-                    double gDir = preferTop ? 1.0 : -1.0;
+                    double dir = preferTop ? 1.0 : -1.0;
                     // The search probes in steps of at most 1 mm until a step fails or would pass
                     // the wall, then runs 20 bisections between the last good and the first bad
                     // distance, well below a micron for a 1 mm interval. For a 3.4 mm distance to
                     // the wall with nothing in the way, probes at 1, 2 and 3 succeed and 4 exceeds
                     // the limit. Bisection between 3 and 3.4 then converges on 3.4.
                     double upL = 0, upH = Math.Min(1.0, dy), searchMax = dy;
-                    while (upL + upH <= searchMax && isValid(idx, pc.Xmm, curY + gDir * (upL + upH))) { upL += upH; }
+                    while (upL + upH <= searchMax && isValid(idx, pc.Xmm, curY + dir * (upL + upH))) { upL += upH; }
                     double loB = upL, hiB = Math.Min(searchMax, upL + upH);
-                    if (hiB - loB > 0.00001) { for (int b = 0; b < 20; b++) { double mid = (loB + hiB) * 0.5; if (isValid(idx, pc.Xmm, curY + gDir * mid)) loB = mid; else hiB = mid; } }
+                    if (hiB - loB > 0.00001) { for (int b = 0; b < 20; b++) { double mid = (loB + hiB) * 0.5; if (isValid(idx, pc.Xmm, curY + dir * mid)) loB = mid; else hiB = mid; } }
                     // Curved, finely sampled shapes stop 0.005 mm short of contact, while plain
                     // rectangles and polygons with up to ten points go all the way; moves under
                     // 0.0001 mm are ignored.
                     double trimY = (isRect[idx] || ptCounts[idx] <= 10) ? 0.0 : 0.005;
-                    double fade = Math.Max(0, loB - trimY);
-                    if (fade > 0.0001) { pc.Ymm += gDir * fade; }
+                    double moveBy = Math.Max(0, loB - trimY);
+                    if (moveBy > 0.0001) { pc.Ymm += dir * moveBy; }
                 }
                 var orderX = Enumerable.Range(0, n).OrderBy(i => preferRight ? -(pcs[i].Xmm + pcs[i].Wmm) : pcs[i].Xmm).ToList();
                 foreach (int idx in orderX)
@@ -1131,14 +1131,14 @@ namespace Yerel3D
                     double targetX = preferRight ? (maxXWall - pc.Wmm) : minXWall;
                     double dx = Math.Abs(curX - targetX);
                     if (dx < 1e-4) continue;
-                    double gDir = preferRight ? 1.0 : -1.0;
+                    double dir = preferRight ? 1.0 : -1.0;
                     double upL = 0, upH = Math.Min(1.0, dx), searchMax = dx;
-                    while (upL + upH <= searchMax && isValid(idx, curX + gDir * (upL + upH), pc.Ymm)) { upL += upH; }
+                    while (upL + upH <= searchMax && isValid(idx, curX + dir * (upL + upH), pc.Ymm)) { upL += upH; }
                     double loB = upL, hiB = Math.Min(searchMax, upL + upH);
-                    if (hiB - loB > 0.00001) { for (int b = 0; b < 20; b++) { double mid = (loB + hiB) * 0.5; if (isValid(idx, curX + gDir * mid, pc.Ymm)) loB = mid; else hiB = mid; } }
+                    if (hiB - loB > 0.00001) { for (int b = 0; b < 20; b++) { double mid = (loB + hiB) * 0.5; if (isValid(idx, curX + dir * mid, pc.Ymm)) loB = mid; else hiB = mid; } }
                     double trimX = (isRect[idx] || ptCounts[idx] <= 10) ? 0.0 : 0.005;
-                    double fade = Math.Max(0, loB - trimX);
-                    if (fade > 0.0001) { pc.Xmm += gDir * fade; }
+                    double moveBy = Math.Max(0, loB - trimX);
+                    if (moveBy > 0.0001) { pc.Xmm += dir * moveBy; }
                 }
             }
         }
@@ -1225,7 +1225,7 @@ namespace Yerel3D
                             double bScore2 = double.MaxValue;
                             double bScore3 = double.MaxValue;
                             double bRx = -1, bRy = -1, bPlW = 0, bPlH = 0;
-                            int bRotMap = 0;
+                            int bRot = 0;
 
                             for (int rt = 0; rt < 2; rt++)
                             {
@@ -1269,7 +1269,7 @@ namespace Yerel3D
                                         bRy = r.Y;
                                         bPlW = plW;
                                         bPlH = plH;
-                                        bRotMap = rot;
+                                        bRot = rot;
                                     }
                                 }
                             }
@@ -1314,9 +1314,9 @@ namespace Yerel3D
                                 // The polygons are rotated only for the preview and the zero-gap
                                 // snap; the placed size comes from the box dimensions, without the
                                 // gap.
-                                var rotPass = RotateSubpaths(pc.Subpaths, bRotMap, out double rw, out double rh);
-                                double plW = bRotMap == 0 ? pc.WidthMm : pc.HeightMm;
-                                double plH = bRotMap == 0 ? pc.HeightMm : pc.WidthMm;
+                                var rotated = RotateSubpaths(pc.Subpaths, bRot, out double rw, out double rh);
+                                double plW = bRot == 0 ? pc.WidthMm : pc.HeightMm;
+                                double plH = bRot == 0 ? pc.HeightMm : pc.WidthMm;
 
                                 // Packing works from the usable lower-left corner, and a right or
                                 // top origin mirrors the position across the sheet. With sheet
@@ -1325,7 +1325,7 @@ namespace Yerel3D
                                 double pX = preferRight ? (curW - pad - bRx - plW) : (pad + bRx);
                                 double pY = preferTop ? (curH - pad - bRy - plH) : (pad + bRy);
 
-                                sht.Pieces.Add(new PlacedPiece { Source = pc, Xmm = Math.Max(0, pX), Ymm = Math.Max(0, pY), Wmm = plW, Hmm = plH, RotDeg = bRotMap, RotSubpaths = rotPass, CellCount = (int)Math.Max(1, plW * plH) });
+                                sht.Pieces.Add(new PlacedPiece { Source = pc, Xmm = Math.Max(0, pX), Ymm = Math.Max(0, pY), Wmm = plW, Hmm = plH, RotDeg = bRot, RotSubpaths = rotated, CellCount = (int)Math.Max(1, plW * plH) });
                             }
                             else
                             {
@@ -1448,23 +1448,23 @@ namespace Yerel3D
                 double fullH = Math.Max(10, (container != null ? container.HeightMm : opt.SheetH) - opt.PageShrink * 2);
                 double gap = Math.Max(0, opt.MinGap), pad = Math.Max(0, opt.EdgePad);
                 var sht = new NestedSheet { WidthMm = fullW, HeightMm = fullH, IsContainer = container != null, ContainerShape = container, ColorTag = "Karışmasız (" + groupsList.Count + " Renk)" };
-                double currentX = 0;
+                double currentY = 0;
                 // The sub-run gets the same sheet size, no splitting, no auto container and always
                 // a bottom origin; a top origin is applied here by flipping each finished sheet.
                 var subOpt = new NestOptions { SheetW = fullW, SheetH = fullH, PageShrink = 0, EdgePad = pad, MinGap = opt.MinGap, AllowInside = opt.AllowInside, BestSearch = opt.BestSearch, SplitByColor = "Hayır", Approximation = opt.Approximation, AngleMode = opt.AngleMode, Origin = preferRight ? "Sağ alt" : "Sol alt", FitMode = opt.FitMode, AutoContainer = false };
                 foreach (var entry in groupsList)
                 {
                     // The recursive call returns its own sheets, and each one becomes a band
-                    // shifted so its lowest piece starts at the next free height; currentX tracks
-                    // that height despite its name.
-                    var pgn = RunNativeNesting(entry.Item2, subOpt);
-                    foreach (var sub in pgn)
+                    // shifted so its lowest piece starts at the next free height, which currentY
+                    // tracks.
+                    var subSheets = RunNativeNesting(entry.Item2, subOpt);
+                    foreach (var sub in subSheets)
                     {
                         if (sub.Pieces.Count == 0) continue;
                         double minY = sub.Pieces.Min(pp => pp.Ymm);
                         double maxY = sub.Pieces.Max(pp => pp.Ymm + pp.Hmm);
                         double subH = maxY - minY;
-                        double nextStart = (sht.Pieces.Count == 0) ? pad : (currentX + gap);
+                        double nextStart = (sht.Pieces.Count == 0) ? pad : (currentY + gap);
                         // When the next band would pass the top padding, the current sheet is
                         // closed and a fresh full-size, non-container sheet is started. A band
                         // taller than the sheet is still placed when the sheet is otherwise empty.
@@ -1473,22 +1473,22 @@ namespace Yerel3D
                             // The flip turns a bottom-based Y into a top-based one: a piece at Y
                             // 10 with height 50 on a 3500 mm sheet moves to 3500 − 60 = 3440.
                             if (preferTop) { foreach (var pp in sht.Pieces) pp.Ymm = Math.Max(0, fullH - (pp.Ymm + pp.Hmm)); }
-                            double tarea = sht.Pieces.Sum(pp => pp.Wmm * pp.Hmm); sht.UsagePct = Math.Min(100, tarea / Math.Max(1, fullW * fullH) * 100);
+                            double totalPiecesArea = sht.Pieces.Sum(pp => pp.Wmm * pp.Hmm); sht.UsagePct = Math.Min(100, totalPiecesArea / Math.Max(1, fullW * fullH) * 100);
                             sht.UsedWidthMm = sht.Pieces.Max(pp => pp.Xmm + pp.Wmm) - sht.Pieces.Min(pp => pp.Xmm); sht.UsedHeightMm = sht.Pieces.Max(pp => pp.Ymm + pp.Hmm) - sht.Pieces.Min(pp => pp.Ymm);
                             result.Add(sht);
                             fullW = Math.Max(10, opt.SheetW - opt.PageShrink * 2); fullH = Math.Max(10, opt.SheetH - opt.PageShrink * 2);
-                            sht = new NestedSheet { WidthMm = fullW, HeightMm = fullH, IsContainer = false, ContainerShape = null, ColorTag = "Karışmasız" }; currentX = 0; nextStart = pad;
+                            sht = new NestedSheet { WidthMm = fullW, HeightMm = fullH, IsContainer = false, ContainerShape = null, ColorTag = "Karışmasız" }; currentY = 0; nextStart = pad;
                         }
                         // Each piece keeps its X from the sub-run, and its Y is shifted so the
                         // band's lowest piece sits at nextStart.
                         foreach (var pp in sub.Pieces) { pp.Ymm = nextStart + (pp.Ymm - minY); sht.Pieces.Add(pp); }
-                        currentX = nextStart + subH;
+                        currentY = nextStart + subH;
                     }
                 }
                 if (sht.Pieces.Count > 0)
                 {
                     if (preferTop) { foreach (var pp in sht.Pieces) pp.Ymm = Math.Max(0, fullH - (pp.Ymm + pp.Hmm)); }
-                    double tarea2 = sht.Pieces.Sum(pp => pp.Wmm * pp.Hmm); sht.UsagePct = Math.Min(100, tarea2 / Math.Max(1, fullW * fullH) * 100);
+                    double totalPiecesArea = sht.Pieces.Sum(pp => pp.Wmm * pp.Hmm); sht.UsagePct = Math.Min(100, totalPiecesArea / Math.Max(1, fullW * fullH) * 100);
                     sht.UsedWidthMm = sht.Pieces.Max(pp => pp.Xmm + pp.Wmm) - sht.Pieces.Min(pp => pp.Xmm); sht.UsedHeightMm = sht.Pieces.Max(pp => pp.Ymm + pp.Hmm) - sht.Pieces.Min(pp => pp.Ymm);
                     result.Add(sht);
                 }
@@ -1769,14 +1769,14 @@ namespace Yerel3D
                 if (curSel != null)
                     foreach (Corel.Interop.VGCore.Shape sh in curSel) staticMap[sh.StaticID] = sh;
 
-                double countX = selLeftMm, countY = selBottomMm;
-                bool layoutDir = opt.LayoutDir.Contains("Dikey");
+                double nextX = selLeftMm, nextY = selBottomMm;
+                bool verticalLayout = opt.LayoutDir.Contains("Dikey");
                 // Separate pages come either from the checkbox or from a colour-split text
                 // containing one of these phrases.
                 bool sepPages = opt.SeparatePages || (!string.IsNullOrEmpty(opt.SplitByColor) && (opt.SplitByColor.Contains("Farklı sayfa") || opt.SplitByColor.Contains("Ayrı sayfa")));
-                // layerSplit is set only by the mixed-dense colour mode; in that mode pieces are
+                // groupByColor is set only by the mixed-dense colour mode; in that mode pieces are
                 // grouped per colour rather than per sheet.
-                bool layerSplit = !string.IsNullOrEmpty(opt.SplitByColor) && opt.SplitByColor.Contains("Karışmasız");
+                bool groupByColor = !string.IsNullOrEmpty(opt.SplitByColor) && opt.SplitByColor.Contains("Karışmasız");
 
                 for (int sIdx = 0; sIdx < sheets.Count; sIdx++)
                 {
@@ -1785,9 +1785,9 @@ namespace Yerel3D
 
                     // Each sheet after the first gets a new page, and its placement restarts at
                     // the selection origin.
-                    if (sepPages && sIdx > 0) { activePage = doc.AddPages(1); activePage.Activate(); countX = selLeftMm; countY = selBottomMm; }
-                    double drawX = currentSht.IsContainer && currentSht.ContainerShape != null ? currentSht.ContainerShape.LeftMm : countX;
-                    double drawY = currentSht.IsContainer && currentSht.ContainerShape != null ? currentSht.ContainerShape.BottomMm : countY;
+                    if (sepPages && sIdx > 0) { activePage = doc.AddPages(1); activePage.Activate(); nextX = selLeftMm; nextY = selBottomMm; }
+                    double drawX = currentSht.IsContainer && currentSht.ContainerShape != null ? currentSht.ContainerShape.LeftMm : nextX;
+                    double drawY = currentSht.IsContainer && currentSht.ContainerShape != null ? currentSht.ContainerShape.BottomMm : nextY;
 
                     if (opt.DrawBorders && !currentSht.IsContainer)
                     {
@@ -1844,7 +1844,7 @@ namespace Yerel3D
 
                         try {
                             totalRange.Add(clone);
-                            if (layerSplit) {
+                            if (groupByColor) {
                                 string hx = (pt.Source.ColorHex ?? "#111827").ToUpperInvariant();
                                 Corel.Interop.VGCore.ShapeRange subRng;
                                 if (!batchDict.TryGetValue(hx, out subRng)) { subRng = app.CreateShapeRange(); batchDict[hx] = subRng; }
@@ -1853,7 +1853,7 @@ namespace Yerel3D
                         } catch { }
                     }
 
-                    if (layerSplit)
+                    if (groupByColor)
                     {
                         // Colour groups with a single shape are left ungrouped.
                         foreach (var kvp in batchDict) { if (kvp.Value.Count > 1) { try { kvp.Value.Group(); } catch { } } }
@@ -1870,7 +1870,7 @@ namespace Yerel3D
                         // The next sheet starts one sheet size plus at least 50 mm further along;
                         // in vertical layout it goes below the current sheet's bottom.
                         double plateGap = Math.Max(50, opt.SheetSpacing);
-                        if (layoutDir) countY = drawY - (currentSht.HeightMm + plateGap); else countX = drawX + currentSht.WidthMm + plateGap;
+                        if (verticalLayout) nextY = drawY - (currentSht.HeightMm + plateGap); else nextX = drawX + currentSht.WidthMm + plateGap;
                     }
                 }
             }
@@ -1904,11 +1904,11 @@ namespace Yerel3D
             // is restored; any failure keeps the 1220 x 3500 defaults.
             try { if (corelApp != null && corelApp.ActiveDocument != null) { var doc = corelApp.ActiveDocument; var u = doc.Unit; doc.Unit = cdrUnit.cdrMillimeter; pageW = Math.Round(doc.ActivePage.SizeWidth, 1); pageH = Math.Round(doc.ActivePage.SizeHeight, 1); doc.Unit = u; } } catch { }
 
-            Brush pal = (SolidColorBrush)new BrushConverter().ConvertFromString("#F0F0F0");
+            Brush panelBg = (SolidColorBrush)new BrushConverter().ConvertFromString("#F0F0F0");
             Brush ctlEdge = (SolidColorBrush)new BrushConverter().ConvertFromString("#C8C8C8");
             Brush textDark = (SolidColorBrush)new BrushConverter().ConvertFromString("#1F2937");
 
-            var win = new Window { Title = "IXBETRA 3D - Yuvalama", Width = 1080, Height = 760, MinWidth = 900, MinHeight = 620, Background = pal, WindowStartupLocation = WindowStartupLocation.CenterScreen, FontFamily = new FontFamily("Segoe UI") };
+            var win = new Window { Title = "IXBETRA 3D - Yuvalama", Width = 1080, Height = 760, MinWidth = 900, MinHeight = 620, Background = panelBg, WindowStartupLocation = WindowStartupLocation.CenterScreen, FontFamily = new FontFamily("Segoe UI") };
             var root = new Grid(); root.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); root.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
             
             var bodyGrid = new Grid(); bodyGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) }); bodyGrid.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(295) });
@@ -1948,17 +1948,17 @@ namespace Yerel3D
             Grid.SetColumn(rightPanel, 1); bodyGrid.Children.Add(rightPanel);
 
             // ÜSTTEKİ GÖRÜNÜM SIFIRLAMA VE ÖN AYAR SEÇİMİ
-            var csInner = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
+            var presetBar = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
             var btnZoomReset = new Button { Content = "🔍", ToolTip = "Görünümü Sıfırla (Sığdır)", Width = 34, Height = 36, FontSize = 15, Margin = new Thickness(6, 0, 0, 0) };
             DockPanel.SetDock(btnZoomReset, Dock.Right);
-            csInner.Children.Add(btnZoomReset);
+            presetBar.Children.Add(btnZoomReset);
             var cbPreset = new System.Windows.Controls.ComboBox { Height = 36, FontSize = 11.5, VerticalContentAlignment = VerticalAlignment.Center };
             cbPreset.Items.Add("Ön ayar: Standart (1220 x 3500)"); cbPreset.Items.Add("Ön ayar: Kompozit (1250 x 3200)"); cbPreset.Items.Add("Ön ayar: Pleksi (2050 x 3050)"); cbPreset.Items.Add("Ön ayar: Folyo Rulo (1220 x 5000)");
             cbPreset.SelectedIndex = 0;
-            csInner.Children.Add(cbPreset);
-            Grid.SetRow(csInner, 0); rightPanel.Children.Add(csInner);
+            presetBar.Children.Add(cbPreset);
+            Grid.SetRow(presetBar, 0); rightPanel.Children.Add(presetBar);
 
-            var tabControl = new System.Windows.Controls.TabControl { Background = pal, BorderBrush = ctlEdge }; Grid.SetRow(tabControl, 1); rightPanel.Children.Add(tabControl);
+            var tabControl = new System.Windows.Controls.TabControl { Background = panelBg, BorderBrush = ctlEdge }; Grid.SetRow(tabControl, 1); rightPanel.Children.Add(tabControl);
 
             // Adds a row with a label, a text box and up/down buttons. The buttons parse the text
             // with either comma or dot as the decimal separator, add or subtract step, and write
@@ -2096,9 +2096,8 @@ namespace Yerel3D
                 var miA = new System.Windows.Controls.MenuItem { Header = "🔄 Parça Açısı (" + targetShape.AngleOverride + ")" };
                 foreach (var angOpt in new string[] { "Oto", "0", "90", "180" })
                 {
-                    var decoded = angOpt;
-                    var miSub = new System.Windows.Controls.MenuItem { Header = decoded == "Oto" ? "Otomatik" : decoded + "° Sabit" };
-                    miSub.Click += (s, e) => { targetShape.AngleOverride = decoded; };
+                    var miSub = new System.Windows.Controls.MenuItem { Header = angOpt == "Oto" ? "Otomatik" : angOpt + "° Sabit" };
+                    miSub.Click += (s, e) => { targetShape.AngleOverride = angOpt; };
                     miA.Items.Add(miSub);
                 }
                 cm.Items.Add(miA); cm.IsOpen = true;
@@ -2154,12 +2153,11 @@ namespace Yerel3D
                                 for (int i = 1; i < sp.Count; i++) ctx.LineTo(new System.Windows.Point(origOffsetX + (bx + sp[i].X) * origAppScale, origOffsetY - (by + sp[i].Y) * origAppScale), true, false);
                             }
                         }
-                        geo.Freeze(); var spContPath = new System.Windows.Shapes.Path { Data = geo, Stroke = s.IsContainer ? Brushes.Crimson : (s.Process ? Brushes.Black : Brushes.LightGray), StrokeThickness = s.IsContainer ? 1.5 : 0.9, Fill = s.IsContainer ? Brushes.Transparent : makeTintBrush(s.ColorHex, 70), Cursor = System.Windows.Input.Cursors.Hand };
-                        var capturedShape = s;
+                        geo.Freeze(); var pathEl = new System.Windows.Shapes.Path { Data = geo, Stroke = s.IsContainer ? Brushes.Crimson : (s.Process ? Brushes.Black : Brushes.LightGray), StrokeThickness = s.IsContainer ? 1.5 : 0.9, Fill = s.IsContainer ? Brushes.Transparent : makeTintBrush(s.ColorHex, 70), Cursor = System.Windows.Input.Cursors.Hand };
                         // Shapes in the original view respond only to right-click; they cannot be
                         // dragged.
-                        spContPath.MouseRightButtonDown += (sn, ev) => { ev.Handled = true; showShapeContextMenu(capturedShape); };
-                        previewCanvas.Children.Add(spContPath);
+                        pathEl.MouseRightButtonDown += (sn, ev) => { ev.Handled = true; showShapeContextMenu(s); };
+                        previewCanvas.Children.Add(pathEl);
                     }
                     txtOverlayLine1.Text = $"Orijinal Görünüm  |  {shapes.Count} parça"; txtOverlayLine2.Text = "Dizmek için 'Uygula' butonuna basın"; return;
                 }
@@ -2170,12 +2168,12 @@ namespace Yerel3D
                 if (currentSheets.Count == 1 && activeSheetIdx < 0) activeSheetIdx = 0;
                 sheetNavPanel.Visibility = currentSheets.Count > 1 ? Visibility.Visible : Visibility.Collapsed;
 
-                var opt2 = readOptions(); bool layoutDir = opt2.LayoutDir.Contains("Dikey");
-                double spacing = Math.Max(50, opt2.SheetSpacing);
+                var layoutOpt = readOptions(); bool verticalLayout = layoutOpt.LayoutDir.Contains("Dikey");
+                double spacing = Math.Max(50, layoutOpt.SheetSpacing);
 
                 List<NestedSheet> targetSheets = new List<NestedSheet>();
                 if (activeSheetIdx < 0) { targetSheets.AddRange(currentSheets); txtSheetNav.Text = $"Tümü ({currentSheets.Count} Plaka)"; }
-                else { var thisSht = currentSheets[activeSheetIdx]; targetSheets.Add(thisSht); string catl = string.IsNullOrEmpty(thisSht.ColorTag) ? "" : "  [" + thisSht.ColorTag + "]"; txtSheetNav.Text = $"Plaka {activeSheetIdx + 1} / {currentSheets.Count}{catl}"; }
+                else { var thisSht = currentSheets[activeSheetIdx]; targetSheets.Add(thisSht); string tagText = string.IsNullOrEmpty(thisSht.ColorTag) ? "" : "  [" + thisSht.ColorTag + "]"; txtSheetNav.Text = $"Plaka {activeSheetIdx + 1} / {currentSheets.Count}{tagText}"; }
 
                 double[] posX = new double[targetSheets.Count], posY = new double[targetSheets.Count];
                 double maxUnifiedW = 0, maxUnifiedH = 0, curPosX = 0, curPosY = 0;
@@ -2185,7 +2183,7 @@ namespace Yerel3D
                     // Sheets are placed one after another along the layout direction, with the
                     // same spacing as applying uses (at least 50 mm), and the bounding size of
                     // that row or column is fitted into the view.
-                    if (layoutDir) { maxUnifiedW = Math.Max(maxUnifiedW, sht.WidthMm); maxUnifiedH = curPosY + sht.HeightMm; curPosY += sht.HeightMm + spacing; }
+                    if (verticalLayout) { maxUnifiedW = Math.Max(maxUnifiedW, sht.WidthMm); maxUnifiedH = curPosY + sht.HeightMm; curPosY += sht.HeightMm + spacing; }
                     else { maxUnifiedW = curPosX + sht.WidthMm; maxUnifiedH = Math.Max(maxUnifiedH, sht.HeightMm); curPosX += sht.WidthMm + spacing; }
                 }
 
@@ -2201,7 +2199,7 @@ namespace Yerel3D
                     // In horizontal layout shorter sheets are bottom-aligned with the tallest; in
                     // vertical layout each sheet sits at its running Y, with the first sheet at
                     // the top.
-                    double sheetScreenLeft = offsetX + posX[sIdx] * appScale, sheetScreenTop = layoutDir ? offsetY + posY[sIdx] * appScale : offsetY + (maxUnifiedH - thisSht.HeightMm) * appScale;
+                    double sheetScreenLeft = offsetX + posX[sIdx] * appScale, sheetScreenTop = verticalLayout ? offsetY + posY[sIdx] * appScale : offsetY + (maxUnifiedH - thisSht.HeightMm) * appScale;
 
                     var rectSht = new System.Windows.Shapes.Rectangle { Width = thisSht.WidthMm * appScale, Height = thisSht.HeightMm * appScale, Stroke = (SolidColorBrush)new BrushConverter().ConvertFromString("#EF4444"), StrokeThickness = 1.2, Fill = Brushes.Transparent, IsHitTestVisible = false };
                     System.Windows.Controls.Canvas.SetLeft(rectSht, sheetScreenLeft); System.Windows.Controls.Canvas.SetTop(rectSht, sheetScreenTop); previewCanvas.Children.Add(rectSht);
@@ -2222,13 +2220,12 @@ namespace Yerel3D
                             }
                         }
                         geo.Freeze(); var pathEl = new System.Windows.Shapes.Path { Data = geo, Stroke = Brushes.Black, StrokeThickness = 0.85, Fill = makeTintBrush(pt.Source.ColorHex, 110), Cursor = System.Windows.Input.Cursors.SizeAll };
-                        var capPiece = pt;
                         // A left-click starts a drag: it stores the start point and the original
                         // position, highlights the outline and captures the mouse on the canvas so
                         // moves are received off the piece. Every redraw recreates the path
                         // elements, so the highlight lasts only until the next draw.
-                        pathEl.MouseLeftButtonDown += (sn, ev) => { draggingPiece = capPiece; dragStartPt = ev.GetPosition(previewCanvas); dragOrigXmm = capPiece.Xmm; dragOrigYmm = capPiece.Ymm; pathEl.Stroke = Brushes.OrangeRed; pathEl.StrokeThickness = 1.5; previewCanvas.CaptureMouse(); ev.Handled = true; };
-                        pathEl.MouseRightButtonDown += (sn, ev) => { ev.Handled = true; showShapeContextMenu(capPiece.Source); };
+                        pathEl.MouseLeftButtonDown += (sn, ev) => { draggingPiece = pt; dragStartPt = ev.GetPosition(previewCanvas); dragOrigXmm = pt.Xmm; dragOrigYmm = pt.Ymm; pathEl.Stroke = Brushes.OrangeRed; pathEl.StrokeThickness = 1.5; previewCanvas.CaptureMouse(); ev.Handled = true; };
+                        pathEl.MouseRightButtonDown += (sn, ev) => { ev.Handled = true; showShapeContextMenu(pt.Source); };
                         previewCanvas.Children.Add(pathEl);
                     }
                 }
