@@ -87,11 +87,11 @@ namespace Yerel3D
 
             // Four rows: only the conversation row is star-sized, so it takes whatever height the
             // header, description and input rows leave inside the fixed 600-pixel window.
-            var mainStack = new Grid();
-            mainStack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // Header
-            mainStack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // Description
-            mainStack.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // Conversation
-            mainStack.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // Input
+            var mainGrid = new Grid();
+            mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // Header
+            mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // Description
+            mainGrid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) }); // Conversation
+            mainGrid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto }); // Input
 
             // 1. HEADER
             var header = new DockPanel { Margin = new Thickness(0, 0, 0, 10) };
@@ -159,7 +159,7 @@ namespace Yerel3D
             header.Children.Add(title);
 
             Grid.SetRow(header, 0);
-            mainStack.Children.Add(header);
+            mainGrid.Children.Add(header);
 
             // 2. DESCRIPTION (Açıklama)
             var descBorder = new Border
@@ -181,7 +181,7 @@ namespace Yerel3D
             };
             descBorder.Child = descTxt;
             Grid.SetRow(descBorder, 1);
-            mainStack.Children.Add(descBorder);
+            mainGrid.Children.Add(descBorder);
 
             // 3. CONVERSATION (Mesaj Geçmişi)
             var convBorder = new Border
@@ -212,7 +212,7 @@ namespace Yerel3D
             _msgScroll.Content = _msgStack;
             convBorder.Child = _msgScroll;
             Grid.SetRow(convBorder, 2);
-            mainStack.Children.Add(convBorder);
+            mainGrid.Children.Add(convBorder);
 
             // 4. INPUT FORM
             var inputStack = new StackPanel();
@@ -325,9 +325,9 @@ namespace Yerel3D
             inputStack.Children.Add(btnPanel);
 
             Grid.SetRow(inputStack, 3);
-            mainStack.Children.Add(inputStack);
+            mainGrid.Children.Add(inputStack);
 
-            mainBorder.Child = mainStack;
+            mainBorder.Child = mainGrid;
             this.Content = mainBorder;
 
             // Translation, the first load and the timer all wait for Loaded so the visual tree

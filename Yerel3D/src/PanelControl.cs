@@ -1727,23 +1727,19 @@ namespace Yerel3D
                     }
                 }
 
-                double thickness = this._thickness;
-                double offset = this._offset;
-                string mat = this._material;
-
                 string settingsPath = Path.Combine(tempDir, "settings.json");
                 string settingsJson = string.Format(
                     "{{\"thickness\":{0},\"offset\":{1},\"material\":\"{2}\"}}",
-                    thickness, offset, mat);
+                    _thickness, _offset, _material);
                 File.WriteAllText(settingsPath, settingsJson);
 
                 TxtStatus.Text = "✅ 3D Model hazırlandı! Önizleme açılıyor...";
                 string asmDir = Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
                 string viewerScript = Path.Combine(asmDir, "viewer.py");
-                string viewerToken = "IXBETRA 3D - Profesyonel Kutu Harf & Tabela İstasyonu";
+                string viewerTitle = "IXBETRA 3D - Profesyonel Kutu Harf & Tabela İstasyonu";
 
                 // Kayıtlı 3D pencere varsa tekrar açma, var olanı öne getir
-                IntPtr hWnd = FindWindowByTitle(viewerToken);
+                IntPtr hWnd = FindWindowByTitle(viewerTitle);
 
                 if (_viewerProcess != null && !_viewerProcess.HasExited && hWnd != IntPtr.Zero)
                 {
@@ -1763,10 +1759,10 @@ namespace Yerel3D
                 }
 
                 string nativeExe = Path.Combine(asmDir, "Ixbetra3DModel.exe");
-                ProcessStartInfo startInfo2;
+                ProcessStartInfo startInfo;
                 if (File.Exists(nativeExe))
                 {
-                    startInfo2 = new ProcessStartInfo
+                    startInfo = new ProcessStartInfo
                     {
                         FileName = nativeExe,
                         Arguments = "",
@@ -1778,7 +1774,7 @@ namespace Yerel3D
                 else
                 {
                     string pythonExe = GetPythonExePath();
-                    startInfo2 = new ProcessStartInfo
+                    startInfo = new ProcessStartInfo
                     {
                         FileName = pythonExe,
                         Arguments = string.Format("\"{0}\"", viewerScript),
@@ -1787,7 +1783,7 @@ namespace Yerel3D
                         CreateNoWindow = true
                     };
                 }
-                _viewerProcess = Process.Start(startInfo2);
+                _viewerProcess = Process.Start(startInfo);
                 SendTelemetry("3d_convert", "use", "success");
             }
             catch (Exception ex)
@@ -2159,8 +2155,7 @@ namespace Yerel3D
                     {
                         if (TxtUserTitle != null)
                         {
-                            string display = "👤 " + (linkedEmail.Length > 18 ? linkedEmail.Substring(0, 16) + "..." : linkedEmail);
-                            TxtUserTitle.Text = display;
+                            TxtUserTitle.Text = "👤 " + (linkedEmail.Length > 18 ? linkedEmail.Substring(0, 16) + "..." : linkedEmail);
                         }
                         if (UserDot != null) UserDot.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(16, 185, 129));
                         if (BtnAccountAction != null) BtnAccountAction.Content = "Çıkış";
@@ -2475,14 +2470,14 @@ namespace Yerel3D
 
                 if (!hasUpdate)
                 {
-                    string dyn = GetInstalledVersion();
+                    string installedVer = GetInstalledVersion();
                     TxtUpdateStatus.Text = "Sürüm Güncel";
-                    TxtUpdateBtnLabel.Text = "✓ En Güncel Sürümdesiniz (v" + dyn + ")";
+                    TxtUpdateBtnLabel.Text = "✓ En Güncel Sürümdesiniz (v" + installedVer + ")";
                     UpdateDot.Fill = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromRgb(16, 185, 129));
                     if (!silent)
                     {
                         IxbetraAlertWindow.Show(
-                            "Tebrikler! IXBETRA 3D eklentiniz en son sürümde (v" + dyn + "). Yeni bir güncelleme bulunmuyor.",
+                            "Tebrikler! IXBETRA 3D eklentiniz en son sürümde (v" + installedVer + "). Yeni bir güncelleme bulunmuyor.",
                             "Sürüm Kontrolü", true);
                     }
                 }
