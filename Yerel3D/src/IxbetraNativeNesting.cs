@@ -1221,9 +1221,9 @@ namespace Yerel3D
                         foreach (var pc in rem)
                         {
                             bool[] useAllowed = angleOptions[pc];
-                            double bScore1 = double.MaxValue;
-                            double bScore2 = double.MaxValue;
-                            double bScore3 = double.MaxValue;
+                            double bPrimary = double.MaxValue;
+                            double bSecondary = double.MaxValue;
+                            double bTertiary = double.MaxValue;
                             double bRx = -1, bRy = -1, bPlW = 0, bPlH = 0;
                             int bRot = 0;
 
@@ -1260,11 +1260,11 @@ namespace Yerel3D
                                     else if (orient == 2) { primaryScore = r.W * r.H - plW * plH; secondary = Math.Min(sL, sH); tertiary = verticalFit ? (r.X + plW) : (r.Y + plH); }
                                     else { primaryScore = Math.Max(sL, sH); secondary = Math.Min(sL, sH); tertiary = verticalFit ? (r.X + plW) : (r.Y + plH); }
 
-                                    if (primaryScore < bScore1 - 1e-6 || (Math.Abs(primaryScore - bScore1) <= 1e-6 && secondary < bScore2 - 1e-6) || (Math.Abs(primaryScore - bScore1) <= 1e-6 && Math.Abs(secondary - bScore2) <= 1e-6 && tertiary < bScore3 - 1e-6))
+                                    if (primaryScore < bPrimary - 1e-6 || (Math.Abs(primaryScore - bPrimary) <= 1e-6 && secondary < bSecondary - 1e-6) || (Math.Abs(primaryScore - bPrimary) <= 1e-6 && Math.Abs(secondary - bSecondary) <= 1e-6 && tertiary < bTertiary - 1e-6))
                                     {
-                                        bScore1 = primaryScore;
-                                        bScore2 = secondary;
-                                        bScore3 = tertiary;
+                                        bPrimary = primaryScore;
+                                        bSecondary = secondary;
+                                        bTertiary = tertiary;
                                         bRx = r.X;
                                         bRy = r.Y;
                                         bPlW = plW;
@@ -1542,13 +1542,13 @@ namespace Yerel3D
                 // each worker reads only its own part.
                 Parallel.ForEach(grpPieces, p =>
                 {
-                    var pl = new List<BitMask>();
+                    var variants = new List<BitMask>();
                     foreach (int rot in GetAnglesForShape(p, opt.AngleMode))
                     {
                         var rotated = RotateSubpaths(p.Subpaths, rot, out double rw, out double rh);
-                        pl.Add(RasterizeBitMask(rotated, rw, rh, res, gapCells, opt.AllowInside, boxMode, rot));
+                        variants.Add(RasterizeBitMask(rotated, rw, rh, res, gapCells, opt.AllowInside, boxMode, rot));
                     }
-                    lock (lockObj) { variantsMap[p] = pl; }
+                    lock (lockObj) { variantsMap[p] = variants; }
                 });
 
                 var orderPool = new List<List<NestShape>>();

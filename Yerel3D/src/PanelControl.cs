@@ -116,8 +116,8 @@ namespace Yerel3D
             {
                 try
                 {
-                    string tokenPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia", "user_account.txt");
-                    string email = File.Exists(tokenPath) ? File.ReadAllText(tokenPath).Trim().ToLowerInvariant() : "";
+                    string accountPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia", "user_account.txt");
+                    string email = File.Exists(accountPath) ? File.ReadAllText(accountPath).Trim().ToLowerInvariant() : "";
                     string safeError = (errorMsg ?? "").Replace("\"", "'").Replace("\r", " ").Replace("\n", " ");
                     string payload = string.Format(
                         "{{\"email\":\"{0}\",\"feature\":\"{1}\",\"event_type\":\"{2}\",\"status\":\"{3}\",\"error_msg\":\"{4}\",\"corel_ver\":\"CorelDRAW\",\"os\":\"Windows\"}}",
@@ -791,9 +791,9 @@ namespace Yerel3D
         {
             try
             {
-                string tokenPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia", "user_account.txt");
+                string accountPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia", "user_account.txt");
                 CheckLicenseAsync();
-                if (!File.Exists(tokenPath) || string.IsNullOrEmpty(File.ReadAllText(tokenPath).Trim()))
+                if (!File.Exists(accountPath) || string.IsNullOrEmpty(File.ReadAllText(accountPath).Trim()))
                 {
                     IxbetraAlertWindow.Show("Bu özelliği kullanabilmek için lütfen 'Giriş Yap' butonuna tıklayarak hesabınızı bağlayınız.", "Giriş Gerekli", false);
                     BtnAccountAction_Click(null, null);
@@ -1112,8 +1112,8 @@ namespace Yerel3D
         {
             try
             {
-                string tokenPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia", "user_account.txt");
-                if (!File.Exists(tokenPath) || string.IsNullOrEmpty(File.ReadAllText(tokenPath).Trim()))
+                string accountPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia", "user_account.txt");
+                if (!File.Exists(accountPath) || string.IsNullOrEmpty(File.ReadAllText(accountPath).Trim()))
                 {
                     IxbetraAlertWindow.Show("Bu özelliği kullanabilmek için lütfen 'Giriş Yap' butonuna tıklayarak hesabınızı bağlayınız.", "Giriş Gerekli", false);
                     BtnAccountAction_Click(null, null);
@@ -1638,8 +1638,8 @@ namespace Yerel3D
         {
             try
             {
-                string tokenPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia", "user_account.txt");
-                if (!File.Exists(tokenPath) || string.IsNullOrEmpty(File.ReadAllText(tokenPath).Trim()))
+                string accountPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "LorneTia", "user_account.txt");
+                if (!File.Exists(accountPath) || string.IsNullOrEmpty(File.ReadAllText(accountPath).Trim()))
                 {
                     IxbetraAlertWindow.Show("Bu özelliği kullanabilmek için lütfen 'Giriş Yap' butonuna tıklayarak hesabınızı bağlayınız.", "Giriş Gerekli", false);
                     BtnAccountAction_Click(null, null);
@@ -2147,10 +2147,10 @@ namespace Yerel3D
             try
             {
                 string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string tokenPath = Path.Combine(appData, "LorneTia", "user_account.txt");
-                if (File.Exists(tokenPath))
+                string accountPath = Path.Combine(appData, "LorneTia", "user_account.txt");
+                if (File.Exists(accountPath))
                 {
-                    string linkedEmail = File.ReadAllText(tokenPath).Trim();
+                    string linkedEmail = File.ReadAllText(accountPath).Trim();
                     if (!string.IsNullOrEmpty(linkedEmail))
                     {
                         if (TxtUserTitle != null)
@@ -2174,13 +2174,13 @@ namespace Yerel3D
             try
             {
                 string appData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-                string tokenPath = Path.Combine(appData, "LorneTia", "user_account.txt");
+                string accountPath = Path.Combine(appData, "LorneTia", "user_account.txt");
 
                 if (BtnAccountAction != null && BtnAccountAction.Content != null && BtnAccountAction.Content.ToString() == "Çıkış")
                 {
-                    if (File.Exists(tokenPath))
+                    if (File.Exists(accountPath))
                     {
-                        File.Delete(tokenPath);
+                        File.Delete(accountPath);
                     }
                     InitAccountSession();
                     CheckLicenseAsync();
@@ -2240,8 +2240,8 @@ namespace Yerel3D
 
                         if (!hasAccess && accountFound)
                         {
-                            Directory.CreateDirectory(Path.GetDirectoryName(tokenPath));
-                            File.WriteAllText(tokenPath, verifiedEmail);
+                            Directory.CreateDirectory(Path.GetDirectoryName(accountPath));
+                            File.WriteAllText(accountPath, verifiedEmail);
                             InitAccountSession();
                             CheckLicenseAsync();
                             CheckUpdateAsync(silent: true);
@@ -2262,8 +2262,8 @@ namespace Yerel3D
                     return;
                 }
 
-                Directory.CreateDirectory(Path.GetDirectoryName(tokenPath));
-                File.WriteAllText(tokenPath, verifiedEmail);
+                Directory.CreateDirectory(Path.GetDirectoryName(accountPath));
+                File.WriteAllText(accountPath, verifiedEmail);
                 InitAccountSession();
                 CheckLicenseAsync();
                 CheckUpdateAsync(silent: true);
